@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using TalnoVan.Network;
+
+namespace TalnoVan.Launcher.Desktop
+{
+    public partial class App : Application
+    {
+        private Mutex? _mutex;
+
+        protected override async void OnStartup(StartupEventArgs e)
+        {
+            await Task.CompletedTask;
+            var healthArg = e.Args.FirstOrDefault(a => a.StartsWith(ak.bj.L()));
+            // Everything after the first 17 characters of the matching argument is the job file
+            // path, so this slice must track the prefix length.
+            var healthOutcomePath = healthArg?[17..];
+            try
+            {
+                if (healthOutcomePath is not null)
+                {
+                    // Rejects job files over 16384 bytes before reading them, matching the payload
+                    // limit passed to VerifyPayload.
+                    if (new FileInfo(healthOutcomePath).Length > 16384) throw new IOException(ak.bj.l());
+                    var health = JsonSerializer.Deserialize<ReleaseHealthJob>(
+                        ReleaseTrust.VerifyPayload(JsonSerializer.Deserialize<SignedRelease>(File.ReadAllBytes(healthOutcomePath), Protocol.Json)!, 16384),
+                        Protocol.Json);
+                    // The job must carry a 32-character hex nonce and expire within the next ten
+                    // minutes, and it may not ask for an integrity failure.
+                    if (health?.Nonce?.Length != 32 || !health.Nonce.All(Uri.IsHexDigit) ||
+                        health.ExpiresAt <= DateTimeOffset.UtcNow || health.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(10) || health.ExpectIntegrityFailure) throw new IOException(ak.bj.l());
+                    // Set before Verify runs, so the check can see the nonce-specific temp path.
+                    Environment.SetEnvironmentVariable(ak.bj.M(), Path.Combine(Path.GetTempPath(), ak.bj.m() + health.Nonce));
+                }
+                var manifest = await FileIntegrity.Verify(AppContext.BaseDirectory, null, default);
+                // The version is compared to the assembly's first three version parts, for example
+                // 1.4.2.
+                if (manifest.Kind != ak.bj.N() || manifest.Version != typeof(App).Assembly.GetName().Version?.ToString(3)) throw new InstallationIntegrityException(ak.bj.n());
+                if (healthOutcomePath is not null)
+                {
+                    // The probe only confirms that the named element loads from the window markup.
+                    var probe = new MainWindow();
+                    if (probe.FindName(ak.bj.O()) is null) throw new IOException(ak.bj.o());
+                    probe.Close();
+                    File.WriteAllText(healthOutcomePath + ak.bj.P(), ak.bj.p());
+                    Shutdown(0);
+                    return;
+                }
+            }
+            catch (Exception)
+            {
+                // Health mode reports failure in the result file instead of a dialog, and both
+                // paths exit with code 2.
+                if (healthOutcomePath is not null) File.WriteAllText(healthOutcomePath + ak.bj.P(), ak.bj.Q());
+                else MessageBox.Show(ak.bj.q(), ak.bj.R());
+                Shutdown(2);
+                return;
+            }
+            // The per-user mutex is taken only after the checks pass, so health mode never holds
+            // it.
+            _mutex = new Mutex(true, ak.bj.r() + Environment.UserName, out var createdNew);
+            if (!createdNew)
+            {
+                MessageBox.Show(ak.bj.S());
+                Shutdown();
+                return;
+            }
+
+            base.OnStartup(e);
+
+            MainWindow = new MainWindow();
+            MainWindow.Show();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _mutex?.Dispose();
+            base.OnExit(e);
+        }
+    }
+}
