@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
+using Strings;
 using TalnoVan.Network;
 
 namespace TalnoVan.Launcher.Desktop;
@@ -58,13 +59,13 @@ public partial class MainWindow : Window
   {
     // The update helper starts the new launcher with this argument; writing the current version
     // into the named file tells it the update started successfully.
-    var marker = Environment.GetCommandLineArgs().FirstOrDefault(arg => arg.StartsWith("--complete-update="));
+    var marker = Environment.GetCommandLineArgs().FirstOrDefault(arg => arg.StartsWith(Messages.MarkerArgumentPrefix()));
     if (marker is null) return;
-    var inventory = Path.GetFullPath(marker["--complete-update=".Length..]);
+    var inventory = Path.GetFullPath(marker[Messages.MarkerArgumentPrefix().Length..]);
     // The path is only written when it sits directly in the data directory and has the expected
     // file name prefix, so the argument cannot point the write elsewhere.
     if (Path.GetDirectoryName(inventory).Equals(Path.GetFullPath(LauncherStorage.DataDirectory), StringComparison.OrdinalIgnoreCase) &&
-        Path.GetFileName(inventory).StartsWith("launcher-update."))
+        Path.GetFileName(inventory).StartsWith(Messages.MarkerFilePrefix()))
     {
       File.WriteAllText(inventory, CurrentVersion);
     }
@@ -136,9 +137,9 @@ public partial class MainWindow : Window
         // The signature only proves who published the release; a game build passed where the
         // launcher release belongs would otherwise be applied as a launcher update.
         if (release.Kind != "launcher") throw new InvalidDataException("Server supplied a non-launcher release where the launcher release was expected.");
-        var installed = Path.Combine(LauncherStorage.DataDirectory, "launcher-version");
-        // The launcher-version file holds the id of a release already applied, so a version string
-        // that still compares newer after the update does not restart the update on every check.
+        var installed = Path.Combine(LauncherStorage.DataDirectory, Messages.ReleaseIdFileName());
+        // The Updater records the id of a release whose update failed in this file, so a release
+        // already tried does not restart the update on every check.
         var alreadyApplied = File.Exists(installed) && File.ReadAllText(installed) == release.Id;
         // UpdateLauncher shuts the application down on success, so the return skips loading
         // releases into a window that is closing.

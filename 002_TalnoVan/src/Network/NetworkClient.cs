@@ -20,8 +20,9 @@ public static class FileIntegrity
     public const int MaximumFiles = 4096;
 
     /// <summary>
-    /// Reads the manifest, checks that it matches the signed release, then hashes every listed
-    /// file. Any mismatch throws InstallationIntegrityException.
+    /// Reads the manifest, checks that it matches the signed release when one is given, rejects
+    /// uncovered code, then hashes every listed file. Any mismatch throws
+    /// InstallationIntegrityException.
     /// </summary>
     public static async Task<InstallationManifest> Verify(
         string root, ReleaseDescriptor release, CancellationToken ct)
@@ -36,9 +37,10 @@ public static class FileIntegrity
             ?? throw new InstallationIntegrityException("Installation manifest is unreadable.");
         Validate(manifest);
         // Matching the id and version stops a validly shaped manifest from another release being
-        // swapped in.
-        if (manifest.ReleaseId != release.Id || manifest.Version != release.Version)
+        // swapped in; the launcher's own folder is checked with no release.
+        if (release is not null && (manifest.ReleaseId != release.Id || manifest.Version != release.Version))
             throw new InstallationIntegrityException("Installation manifest no longer matches its release.");
+        RejectUnexpectedCode(root, manifest.Files, manifest.Kind, ct);
 
         foreach (var file in manifest.Files)
             await VerifyFile(root, file, ct);
