@@ -10,10 +10,12 @@ namespace TalnoVan.StandIn;
 
 public static class StandInService
 {
+    private const string LauncherExecutable = "TalnoVan.Launcher.Desktop.exe";
+
     public static void Main(string[] args)
     {
         if (args is ["startable", var folder, var version, ..])
-            Console.WriteLine(Publisher.PrepareLauncher(folder, version, args.Length > 3 ? args[3] : "TalnoVan.Launcher.Desktop.exe"));
+            Console.WriteLine(Publisher.PrepareLauncher(folder, version, args.Length > 3 ? args[3] : LauncherExecutable));
         else if (args is ["health-job", var file])
             Publisher.WriteHealthJob(file);
         else
@@ -44,7 +46,7 @@ public static class StandInService
         }
         var launcher = settings["Launcher"] is { } launcherFolder
             ? Publisher.Publish(launcherFolder, "launcher", "live", settings["LauncherVersion"] ?? "1.0.1",
-                settings["LauncherExecutable"] ?? "TalnoVan.Launcher.Desktop.exe", output)
+                settings["LauncherExecutable"] ?? LauncherExecutable, output)
             : null;
         var registration = !settings.GetValue<bool>("RegistrationClosed");
         var beta = (settings["BetaAccounts"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -62,8 +64,8 @@ public static class StandInService
             sessions[session.Token] = session;
             return session;
         }
-        ReleaseDescriptor[] Visible(AccountSession session) =>
-            games.Select(game => game.Release).Where(release => release.Channel == "live" || session.Account.BetaEnabled).ToArray();
+        IEnumerable<(SignedRelease Signed, ReleaseDescriptor Release)> Visible(AccountSession session) =>
+            games.Where(game => game.Release.Channel == "live" || session.Account.BetaEnabled);
         // The ETag is the body's hash; a request that already holds it gets 304 and no body.
         IResult Tagged(HttpContext http, object answer)
         {
@@ -77,8 +79,7 @@ public static class StandInService
         var v1 = app.MapGroup("/v1");
         v1.MapGet("bootstrap", (HttpContext http) => Tagged(http, new LauncherBootstrap(launcher!, registration)));
         v1.MapGet("releases", (HttpContext http) => Session(http) is { } session
-            ? Tagged(http, new LauncherReleases(games.Where(game => Visible(session).Contains(game.Release)).Select(game => game.Signed).ToArray(),
-                session.Account.BetaEnabled))
+            ? Tagged(http, new LauncherReleases(Visible(session).Select(game => game.Signed).ToArray(), session.Account.BetaEnabled))
             : Error("Sign in to see releases.", 401));
         v1.MapPost("account/register", (Credentials credentials) =>
         {
@@ -105,7 +106,7 @@ public static class StandInService
         v1.MapPost("downloads", (HttpContext http, DownloadRequest request) =>
         {
             if (Session(http) is not { } session) return Error("Sign in to download.", 401);
-            return Visible(session).FirstOrDefault(release => release.Id == request.ReleaseId) is { } release
+            return Visible(session).Select(game => game.Release).FirstOrDefault(release => release.Id == request.ReleaseId) is { } release
                 ? Results.Json(new DownloadGrant($"{http.Request.Scheme}://{http.Request.Host}{LauncherProtocol.ReleaseArchivePath}{release.Path}"), Protocol.Json)
                 : Error("This release is not open to your account.", 404);
         });

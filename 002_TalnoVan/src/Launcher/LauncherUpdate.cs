@@ -42,9 +42,8 @@ public static class LauncherUpdateProcess
     /// <summary>Leaves the installation if the current directory is inside it, so it can be moved.</summary>
     public static void ReleaseWorkingDirectory(string installation)
     {
-        var inside = Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        if ((Path.GetFullPath(Environment.CurrentDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)
-            .StartsWith(inside, StringComparison.OrdinalIgnoreCase))
+        static string Folder(string path) => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        if (Folder(Environment.CurrentDirectory).StartsWith(Folder(installation), StringComparison.OrdinalIgnoreCase))
             Environment.CurrentDirectory = Path.GetTempPath();
     }
 
