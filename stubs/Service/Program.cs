@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Strings;
 using TalnoVan.Network;
 
 namespace TalnoVan.StandIn;
@@ -15,7 +16,10 @@ public static class StandInService
     public static void Main(string[] args)
     {
         if (args is ["startable", var folder, var version, ..])
-            Console.WriteLine(Publisher.PrepareLauncher(folder, version, args.Length > 3 ? args[3] : LauncherExecutable));
+        {
+            Publisher.PrepareLauncher(folder, version, args.Length > 3 ? args[3] : LauncherExecutable);
+            Console.WriteLine(Path.GetFullPath(Path.Combine(folder, Messages.ExecutableFileName())));
+        }
         else if (args is ["health-job", var file])
             Publisher.WriteHealthJob(file);
         else
