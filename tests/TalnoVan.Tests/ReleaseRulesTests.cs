@@ -76,12 +76,17 @@ public class ReleaseRulesTests
             Publisher.WriteManifest(folder, "game", Sample.Id, Sample.Version);
             return folder;
         }
-        await FileIntegrity.Verify(Installed(), Sample, default);
+        var signed = Sample with { IntegritySha256 = Publisher.WriteManifest(Installed(), "game", Sample.Id, Sample.Version) };
+        await FileIntegrity.Verify(Installed(), signed, default);
         var changed = Installed();
         File.WriteAllText(Path.Combine(changed, "level.pck"), "lever");
         var missing = Installed();
         File.Delete(Path.Combine(missing, "level.pck"));
-        foreach (var (folder, release) in new[] { (changed, Sample), (missing, Sample), (Installed(), Sample with { Id = "game-live-2.0.0" }) })
+        // Files and manifest edited together keep the release id and version, but not the signed manifest hash.
+        var rewritten = Installed();
+        File.WriteAllText(Path.Combine(rewritten, "level.pck"), "lever");
+        Publisher.WriteManifest(rewritten, "game", Sample.Id, Sample.Version);
+        foreach (var (folder, release) in new[] { (changed, signed), (missing, signed), (Installed(), signed with { Id = "game-live-2.0.0" }), (rewritten, signed) })
             await Assert.ThrowsAsync<InstallationIntegrityException>(() => FileIntegrity.Verify(folder, release, default));
     }
 }

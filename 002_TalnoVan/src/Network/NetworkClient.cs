@@ -36,9 +36,11 @@ public static class FileIntegrity
         var manifest = JsonSerializer.Deserialize<InstallationManifest>(manifestBytes, Protocol.Json)
             ?? throw new InstallationIntegrityException("Installation manifest is unreadable.");
         Validate(manifest);
-        // Matching the id and version stops a validly shaped manifest from another release being
-        // swapped in; the launcher's own folder is checked with no release.
-        if (release is not null && (manifest.ReleaseId != release.Id || manifest.Version != release.Version))
+        // Matching the id, version and signed manifest hash stops a validly shaped manifest from
+        // another release, or one rewritten with edited files, being swapped in; the launcher's
+        // own folder is checked with no release.
+        if (release is not null && (manifest.ReleaseId != release.Id || manifest.Version != release.Version ||
+            !Convert.ToHexString(SHA256.HashData(manifestBytes)).Equals(release.IntegritySha256, StringComparison.OrdinalIgnoreCase)))
             throw new InstallationIntegrityException("Installation manifest no longer matches its release.");
         RejectUnexpectedCode(root, manifest.Files, manifest.Kind, ct);
 
@@ -118,7 +120,7 @@ public static class FileIntegrity
     public static string CheckedPath(string root, string relative)
     {
         if (!SafePath(relative)) throw new InstallationIntegrityException("Unsafe installation path.");
-        root = Path.GetFullPath(root);
+        root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         var path = Path.GetFullPath(Path.Combine(
             root, relative.Replace('/', Path.DirectorySeparatorChar)));
         // Appending the separator keeps a sibling such as "game2" from passing as inside "game".
