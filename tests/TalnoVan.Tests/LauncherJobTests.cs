@@ -136,7 +136,7 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public void UpdaterRefusesAGameReleaseAndRecordsItsId()
+    public void UpdaterRefusesAGameReleaseAndRollsBackALauncherThatCannotStart()
     {
         var installation = StandIn.Folder("installed");
         File.WriteAllText(Path.Combine(installation, "kept.txt"), "kept");
@@ -153,6 +153,22 @@ public class LauncherJobTests
         Assert.Contains(Messages.InvalidReleaseMessage(), File.ReadAllText(Path.Combine(LauncherStorage.DataDirectory, Messages.ErrorLogFileName())));
         Assert.Equal([Path.Combine(installation, "kept.txt")], Directory.GetFileSystemEntries(installation));
         Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(installation)!, Path.GetFileName(installation) + "*"));
+
+        // The new launcher is swapped in but cannot start (an extracted file has no exec bit here),
+        // so the old installation is put back and the release recorded as failed.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", StandIn.Root);
+        var current = StandIn.Folder("current");
+        var executable = Path.Combine(current, Messages.ExecutableFileName());
+        File.WriteAllText(executable, "#!/bin/sh\n");
+        File.SetUnixFileMode(executable, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var folder = StandIn.Folder("launcher-2.0.0");
+        File.WriteAllText(Path.Combine(folder, "TalnoVan.Launcher.Desktop.exe"), "launcher 2.0.0");
+        var archives = StandIn.Folder("archives");
+        var signed = Publisher.Publish(folder, "launcher", "live", "2.0.0", "TalnoVan.Launcher.Desktop.exe", archives);
+        var launcher = ReleaseTrust.Verify(signed);
+        RunUpdater(new UpdateRequest(int.MaxValue, current, Path.Combine(archives, launcher.Path), signed));
+        Assert.Equal("#!/bin/sh\n", File.ReadAllText(executable));
+        Assert.Equal(launcher.Id, File.ReadAllText(recorded));
     }
 
     private static void RunUpdater(UpdateRequest request)

@@ -128,14 +128,25 @@ internal class SelfUpdater
             // The new launcher receives a fresh probe path and confirms startup by writing its
             // version there.
             startInfo.ArgumentList.Add(Messages.MarkerArgumentPrefix() + probe);
-            using Process updated =
-                Process.Start(startInfo)
-                ?? throw new IOException(Messages.ProcessStartFailedMessage());
+            // A new launcher that cannot be started is rolled back like one that never confirms.
+            Process? started = null;
+            Exception? startFailure = null;
+            try
+            {
+                started =
+                    Process.Start(startInfo)
+                    ?? throw new IOException(Messages.ProcessStartFailedMessage());
+            }
+            catch (Exception exception)
+            {
+                startFailure = exception;
+            }
+            using Process? updated = started;
             bool healthy = false;
-            // 180 polls at 250 ms allow about 45 seconds; the loop also ends early if the new
-            // process exits.
+            // 180 polls at 250 ms allow about 45 seconds, without the shared timeout; the loop also
+            // ends early if the new process exits.
             for (int attempt = 0;
-                attempt < 180 && !updated.HasExited;
+                attempt < 180 && updated is { HasExited: false };
                 attempt++)
             {
                 if (File.Exists(probe))
@@ -145,29 +156,29 @@ internal class SelfUpdater
                     healthy = File.ReadAllText(probe) == descriptor.Version;
                     break;
                 }
-                await Task.Delay(250, cancellation.Token);
+                await Task.Delay(250);
             }
 
             if (!healthy)
             {
-                if (!updated.HasExited)
+                if (updated is { HasExited: false })
                 {
                     updated.Kill();
-                    await updated.WaitForExitAsync(cancellation.Token);
+                    await updated.WaitForExitAsync(CancellationToken.None);
                 }
                 // The rejected release is moved to its own uniquely named folder before the old
-                // one is put back.
+                // one is put back; neither waits on the shared timeout, which may have expired.
                 await LauncherUpdateProcess.MoveDirectory(
                     installation,
                     installation + Messages.OldFolderSuffix() + Guid.NewGuid().ToString(Messages.GuidFormat()),
-                    cancellation.Token
+                    CancellationToken.None
                 );
                 await LauncherUpdateProcess.MoveDirectory(
                     failed,
                     installation,
                     CancellationToken.None
                 );
-                throw new IOException(Messages.RollbackFailedMessage());
+                throw new IOException(Messages.RollbackFailedMessage(), startFailure);
             }
             File.Delete(probe);
             // On success the stored release id is removed; the catch block writes it on failure so
