@@ -350,10 +350,12 @@ public partial class MainWindow : Window
       await ReleaseInstaller.Extract(zip, staging, choice.Release, _transfer.Token);
       string? backup = null;
       // The old version is moved aside rather than deleted; if moving staging into place fails,
-      // the backup is moved back so the previous install survives.
+      // the backup is moved back so the previous install survives, and once it succeeds the
+      // backup is deleted.
       if (Directory.Exists(target)) { backup = target + ".replaced-" + Guid.NewGuid().ToString("N"); Directory.Move(target, backup); }
       try { Directory.Move(staging, target); }
       catch { if (backup is not null && !Directory.Exists(target)) Directory.Move(backup, target); throw; }
+      if (backup is not null) Directory.Delete(backup, true);
     }, _transfer.Token);
     // The install record is saved only after the new folder is in place, so a failure earlier
     // leaves the previous record pointing at intact files.
