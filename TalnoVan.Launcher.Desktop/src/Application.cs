@@ -16,7 +16,7 @@ namespace TalnoVan.Launcher.Desktop
         protected override async void OnStartup(StartupEventArgs e)
         {
             await Task.CompletedTask;
-            var healthArg = e.Args.FirstOrDefault(a => a.StartsWith(ak.bj.L()));
+            var healthArg = e.Args.FirstOrDefault(a => a.StartsWith(LauncherMessages.HealthArgumentPrefix()));
             // Everything after the first 17 characters of the matching argument is the job file
             // path, so this slice must track the prefix length.
             var healthOutcomePath = healthArg?[17..];
@@ -26,28 +26,28 @@ namespace TalnoVan.Launcher.Desktop
                 {
                     // Rejects job files over 16384 bytes before reading them, matching the payload
                     // limit passed to VerifyPayload.
-                    if (new FileInfo(healthOutcomePath).Length > 16384) throw new IOException(ak.bj.l());
+                    if (new FileInfo(healthOutcomePath).Length > 16384) throw new IOException(LauncherMessages.InvalidHealthJobMessage());
                     var health = JsonSerializer.Deserialize<ReleaseHealthJob>(
                         ReleaseTrust.VerifyPayload(JsonSerializer.Deserialize<SignedRelease>(File.ReadAllBytes(healthOutcomePath), Protocol.Json)!, 16384),
                         Protocol.Json);
                     // The job must carry a 32-character hex nonce and expire within the next ten
                     // minutes, and it may not ask for an integrity failure.
                     if (health?.Nonce?.Length != 32 || !health.Nonce.All(Uri.IsHexDigit) ||
-                        health.ExpiresAt <= DateTimeOffset.UtcNow || health.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(10) || health.ExpectIntegrityFailure) throw new IOException(ak.bj.l());
+                        health.ExpiresAt <= DateTimeOffset.UtcNow || health.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(10) || health.ExpectIntegrityFailure) throw new IOException(LauncherMessages.InvalidHealthJobMessage());
                     // Set before Verify runs, so the check can see the nonce-specific temp path.
-                    Environment.SetEnvironmentVariable(ak.bj.M(), Path.Combine(Path.GetTempPath(), ak.bj.m() + health.Nonce));
+                    Environment.SetEnvironmentVariable(LauncherMessages.HealthEnvironmentVariable(), Path.Combine(Path.GetTempPath(), LauncherMessages.HealthTempFolderPrefix() + health.Nonce));
                 }
                 var manifest = await FileIntegrity.Verify(AppContext.BaseDirectory, null, default);
                 // The version is compared to the assembly's first three version parts, for example
                 // 1.4.2.
-                if (manifest.Kind != ak.bj.N() || manifest.Version != typeof(App).Assembly.GetName().Version?.ToString(3)) throw new InstallationIntegrityException(ak.bj.n());
+                if (manifest.Kind != LauncherMessages.ExpectedManifestKind() || manifest.Version != typeof(App).Assembly.GetName().Version?.ToString(3)) throw new InstallationIntegrityException(LauncherMessages.InvalidInstallationMessage());
                 if (healthOutcomePath is not null)
                 {
                     // The probe only confirms that the named element loads from the window markup.
                     var probe = new MainWindow();
-                    if (probe.FindName(ak.bj.O()) is null) throw new IOException(ak.bj.o());
+                    if (probe.FindName(LauncherMessages.ProbeElementName()) is null) throw new IOException(LauncherMessages.ProbeFailedMessage());
                     probe.Close();
-                    File.WriteAllText(healthOutcomePath + ak.bj.P(), ak.bj.p());
+                    File.WriteAllText(healthOutcomePath + LauncherMessages.HealthResultSuffix(), LauncherMessages.HealthPassedResult());
                     Shutdown(0);
                     return;
                 }
@@ -56,17 +56,17 @@ namespace TalnoVan.Launcher.Desktop
             {
                 // Health mode reports failure in the result file instead of a dialog, and both
                 // paths exit with code 2.
-                if (healthOutcomePath is not null) File.WriteAllText(healthOutcomePath + ak.bj.P(), ak.bj.Q());
-                else MessageBox.Show(ak.bj.q(), ak.bj.R());
+                if (healthOutcomePath is not null) File.WriteAllText(healthOutcomePath + LauncherMessages.HealthResultSuffix(), LauncherMessages.HealthFailedResult());
+                else MessageBox.Show(LauncherMessages.StartFailedMessage(), LauncherMessages.StartFailedCaption());
                 Shutdown(2);
                 return;
             }
             // The per-user mutex is taken only after the checks pass, so health mode never holds
             // it.
-            _mutex = new Mutex(true, ak.bj.r() + Environment.UserName, out var createdNew);
+            _mutex = new Mutex(true, LauncherMessages.MutexNamePrefix() + Environment.UserName, out var createdNew);
             if (!createdNew)
             {
-                MessageBox.Show(ak.bj.S());
+                MessageBox.Show(LauncherMessages.AlreadyRunningMessage());
                 Shutdown();
                 return;
             }

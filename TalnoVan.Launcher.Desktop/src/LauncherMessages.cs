@@ -1,9 +1,9 @@
-namespace ak;
+namespace TalnoVan.Launcher.Desktop;
 
 /// <summary>
 /// Holds the launcher's own strings, kept as one byte table and decoded on demand.
 /// </summary>
-internal static class bj
+internal static class LauncherMessages
 {
     internal static byte[] EncodedBytes;
     internal static string[] CachedValues;
@@ -19,80 +19,80 @@ internal static class bj
     }
 
     /// <summary>
-    /// Each accessor's offset and count mark a contiguous slice, from 0 to 339; L() is 17 bytes
-    /// long because App cuts the job path after it.
+    /// Each accessor's offset and count mark a contiguous slice, from 0 to 339; HealthArgumentPrefix()
+    /// is 17 bytes long because App cuts the job path after it.
     /// </summary>
-    public static string L()
+    public static string HealthArgumentPrefix()
     {
         return CachedValues[0] ?? Decode(0, 0, 17);
     }
 
-    public static string l()
+    public static string InvalidHealthJobMessage()
     {
         return CachedValues[1] ?? Decode(1, 17, 36);
     }
 
-    public static string M()
+    public static string HealthEnvironmentVariable()
     {
         return CachedValues[2] ?? Decode(2, 53, 17);
     }
 
-    public static string m()
+    public static string HealthTempFolderPrefix()
     {
         return CachedValues[3] ?? Decode(3, 70, 16);
     }
 
-    public static string N()
+    public static string ExpectedManifestKind()
     {
         return CachedValues[4] ?? Decode(4, 86, 8);
     }
 
-    public static string n()
+    public static string InvalidInstallationMessage()
     {
         return CachedValues[5] ?? Decode(5, 94, 54);
     }
 
-    public static string O()
+    public static string ProbeElementName()
     {
         return CachedValues[6] ?? Decode(6, 148, 12);
     }
 
-    public static string o()
+    public static string ProbeFailedMessage()
     {
         return CachedValues[7] ?? Decode(7, 160, 33);
     }
 
-    public static string P()
+    public static string HealthResultSuffix()
     {
         return CachedValues[8] ?? Decode(8, 193, 7);
     }
 
-    public static string p()
+    public static string HealthPassedResult()
     {
         return CachedValues[9] ?? Decode(9, 200, 6);
     }
 
-    public static string Q()
+    public static string HealthFailedResult()
     {
         return CachedValues[10] ?? Decode(10, 206, 6);
     }
 
-    public static string q()
+    public static string StartFailedMessage()
     {
         return CachedValues[11] ?? Decode(11, 212, 61);
     }
 
-    public static string R()
+    public static string StartFailedCaption()
     {
         return CachedValues[12] ?? Decode(12, 273, 17);
     }
 
-    public static string r()
+    public static string MutexNamePrefix()
     {
         return CachedValues[13] ?? Decode(13, 290, 17);
     }
 
-    public static string S()
+    public static string AlreadyRunningMessage()
     {
         return CachedValues[14] ?? Decode(14, 307, 32);
     }
@@ -100,7 +100,7 @@ internal static class bj
     /// <summary>
     /// The cache size must match the number of accessors, indices 0 to 14.
     /// </summary>
-    static bj()
+    static LauncherMessages()
     {
         CachedValues = new string[15];
         EncodedBytes = new byte[]
