@@ -15,20 +15,18 @@ namespace TalnoVan.Launcher.Desktop
 
         protected override async void OnStartup(StartupEventArgs e)
         {
-            await Task.CompletedTask;
             var healthArg = e.Args.FirstOrDefault(a => a.StartsWith(LauncherMessages.HealthArgumentPrefix()));
-            // Everything after the first 17 characters of the matching argument is the job file
-            // path, so this slice must track the prefix length.
-            var healthOutcomePath = healthArg?[17..];
+            // Everything after the prefix of the matching argument is the job file path.
+            var healthJobPath = healthArg?[LauncherMessages.HealthArgumentPrefix().Length..];
             try
             {
-                if (healthOutcomePath is not null)
+                if (healthJobPath is not null)
                 {
                     // Rejects job files over 16384 bytes before reading them, matching the payload
                     // limit passed to VerifyPayload.
-                    if (new FileInfo(healthOutcomePath).Length > 16384) throw new IOException(LauncherMessages.InvalidHealthJobMessage());
+                    if (new FileInfo(healthJobPath).Length > 16384) throw new IOException(LauncherMessages.InvalidHealthJobMessage());
                     var health = JsonSerializer.Deserialize<ReleaseHealthJob>(
-                        ReleaseTrust.VerifyPayload(JsonSerializer.Deserialize<SignedRelease>(File.ReadAllBytes(healthOutcomePath), Protocol.Json)!, 16384),
+                        ReleaseTrust.VerifyPayload(JsonSerializer.Deserialize<SignedRelease>(File.ReadAllBytes(healthJobPath), Protocol.Json)!, 16384),
                         Protocol.Json);
                     // The job must carry a 32-character hex nonce and expire within the next ten
                     // minutes, and it may not ask for an integrity failure.
@@ -41,13 +39,13 @@ namespace TalnoVan.Launcher.Desktop
                 // The version is compared to the assembly's first three version parts, for example
                 // 1.4.2.
                 if (manifest.Kind != LauncherMessages.ExpectedManifestKind() || manifest.Version != typeof(App).Assembly.GetName().Version?.ToString(3)) throw new InstallationIntegrityException(LauncherMessages.InvalidInstallationMessage());
-                if (healthOutcomePath is not null)
+                if (healthJobPath is not null)
                 {
                     // The probe only confirms that the named element loads from the window markup.
                     var probe = new MainWindow();
                     if (probe.FindName(LauncherMessages.ProbeElementName()) is null) throw new IOException(LauncherMessages.ProbeFailedMessage());
                     probe.Close();
-                    File.WriteAllText(healthOutcomePath + LauncherMessages.HealthResultSuffix(), LauncherMessages.HealthPassedResult());
+                    File.WriteAllText(healthJobPath + LauncherMessages.HealthResultSuffix(), LauncherMessages.HealthPassedResult());
                     Shutdown(0);
                     return;
                 }
@@ -56,7 +54,7 @@ namespace TalnoVan.Launcher.Desktop
             {
                 // Health mode reports failure in the result file instead of a dialog, and both
                 // paths exit with code 2.
-                if (healthOutcomePath is not null) File.WriteAllText(healthOutcomePath + LauncherMessages.HealthResultSuffix(), LauncherMessages.HealthFailedResult());
+                if (healthJobPath is not null) File.WriteAllText(healthJobPath + LauncherMessages.HealthResultSuffix(), LauncherMessages.HealthFailedResult());
                 else MessageBox.Show(LauncherMessages.StartFailedMessage(), LauncherMessages.StartFailedCaption());
                 Shutdown(2);
                 return;

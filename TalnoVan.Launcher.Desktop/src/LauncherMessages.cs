@@ -19,8 +19,7 @@ internal static class LauncherMessages
     }
 
     /// <summary>
-    /// Each accessor's offset and count mark a contiguous slice, from 0 to 339; HealthArgumentPrefix()
-    /// is 17 bytes long because App cuts the job path after it.
+    /// Each accessor's offset and count mark a contiguous slice, from 0 to 339.
     /// </summary>
     public static string HealthArgumentPrefix()
     {
