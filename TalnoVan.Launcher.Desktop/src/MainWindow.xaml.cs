@@ -61,13 +61,13 @@ public partial class MainWindow : Window
     // into the named file tells it the update started successfully.
     var marker = Environment.GetCommandLineArgs().FirstOrDefault(arg => arg.StartsWith(Messages.MarkerArgumentPrefix()));
     if (marker is null) return;
-    var inventory = Path.GetFullPath(marker[Messages.MarkerArgumentPrefix().Length..]);
+    var probe = Path.GetFullPath(marker[Messages.MarkerArgumentPrefix().Length..]);
     // The path is only written when it sits directly in the data directory and has the expected
     // file name prefix, so the argument cannot point the write elsewhere.
-    if (Path.GetDirectoryName(inventory).Equals(Path.GetFullPath(LauncherStorage.DataDirectory), StringComparison.OrdinalIgnoreCase) &&
-        Path.GetFileName(inventory).StartsWith(Messages.MarkerFilePrefix()))
+    if (Path.GetDirectoryName(probe).Equals(Path.GetFullPath(LauncherStorage.DataDirectory), StringComparison.OrdinalIgnoreCase) &&
+        Path.GetFileName(probe).StartsWith(Messages.MarkerFilePrefix()))
     {
-      File.WriteAllText(inventory, CurrentVersion);
+      File.WriteAllText(probe, CurrentVersion);
     }
   }
 
@@ -137,13 +137,13 @@ public partial class MainWindow : Window
         // The signature only proves who published the release; a game build passed where the
         // launcher release belongs would otherwise be applied as a launcher update.
         if (release.Kind != "launcher") throw new InvalidDataException("Server supplied a non-launcher release where the launcher release was expected.");
-        var installed = Path.Combine(LauncherStorage.DataDirectory, Messages.ReleaseIdFileName());
+        var failedRelease = Path.Combine(LauncherStorage.DataDirectory, Messages.ReleaseIdFileName());
         // The Updater records the id of a release whose update failed in this file, so a release
         // already tried does not restart the update on every check.
-        var alreadyApplied = File.Exists(installed) && File.ReadAllText(installed) == release.Id;
+        var alreadyFailed = File.Exists(failedRelease) && File.ReadAllText(failedRelease) == release.Id;
         // UpdateLauncher shuts the application down on success, so the return skips loading
         // releases into a window that is closing.
-        if (ReleaseVersion.Newer(release.Version, CurrentVersion) && !alreadyApplied)
+        if (ReleaseVersion.Newer(release.Version, CurrentVersion) && !alreadyFailed)
         {
           await UpdateLauncher(bootstrap.Launcher, release);
           return;

@@ -17,11 +17,11 @@ public static class ReleaseDownloader
 
     public static async Task<string> Download(string url, string server, ReleaseDescriptor release, IProgress<double>? progress, CancellationToken ct)
     {
-        var resolvedServer = new Uri(url);
+        var archiveUri = new Uri(url);
         var endpoint = new Uri(server);
         // The URL must use the configured server's scheme and authority and the exact archive path
         // for this release.
-        if (resolvedServer.Scheme != endpoint.Scheme || resolvedServer.Authority != endpoint.Authority || resolvedServer.AbsolutePath != LauncherProtocol.ReleaseArchivePath + release.Path)
+        if (archiveUri.Scheme != endpoint.Scheme || archiveUri.Authority != endpoint.Authority || archiveUri.AbsolutePath != LauncherProtocol.ReleaseArchivePath + release.Path)
             throw new InvalidDataException("同じ公開元で署名された別の release.zip が指定されました");
 
         var directory = Path.Combine(LauncherStorage.DataDirectory, "downloads");
@@ -35,7 +35,7 @@ public static class ReleaseDownloader
         if (existing > release.Size) { File.Delete(partial); existing = 0; }
         if (existing != release.Size)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, resolvedServer);
+            using var request = new HttpRequestMessage(HttpMethod.Get, archiveUri);
             if (existing > 0) request.Headers.Range = new RangeHeaderValue(existing, null);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromMinutes(30));

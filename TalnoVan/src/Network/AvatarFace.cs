@@ -147,9 +147,9 @@ public static class AvatarFace
         float height = eye.Max(p => p.Y) - eye.Min(p => p.Y);
         float baseline = eye[3].Y - height * .55f;
         return Enumerable.Range(0, BrowPoints).Select(i =>
-            new AvatarBodyPoint(eye[0].X + width * i / (BrowPoints - 1), MathfClamp(baseline - MathF.Sin(i / 4f * MathF.PI) * height * .20f))).ToArray();
+            new AvatarBodyPoint(eye[0].X + width * i / (BrowPoints - 1), ClampCoordinate(baseline - MathF.Sin(i / 4f * MathF.PI) * height * .20f))).ToArray();
     }
-    private static float MathfClamp(float value) => Math.Clamp(value, -.75f, .75f);
+    private static float ClampCoordinate(float value) => Math.Clamp(value, -.75f, .75f);
 
     private static bool LineValid(AvatarBodyPoint[] line, int count)
     {

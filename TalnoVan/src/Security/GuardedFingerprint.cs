@@ -32,9 +32,9 @@ public sealed class GuardedFingerprint : IDisposable
 
         // Masking the candidate with the same mask lets it be compared with maskedValue without
         // rebuilding the plain fingerprint.
-        Span<byte> unmasked = stackalloc byte[value.Length];
-        for (var i = 0; i < value.Length; i += 1) unmasked[i] = (byte)(value[i] ^ mask[i]);
-        return CryptographicOperations.FixedTimeEquals(unmasked, maskedValue);
+        Span<byte> maskedCandidate = stackalloc byte[value.Length];
+        for (var i = 0; i < value.Length; i += 1) maskedCandidate[i] = (byte)(value[i] ^ mask[i]);
+        return CryptographicOperations.FixedTimeEquals(maskedCandidate, maskedValue);
     }
 
     public void Dispose()

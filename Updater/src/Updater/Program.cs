@@ -12,7 +12,7 @@ internal class SelfUpdater
     static async Task Main(string[] args)
     {
         string? installation = null;
-        string? backup = null;
+        string? staging = null;
         string? releaseId = null;
         try
         {
@@ -74,12 +74,12 @@ internal class SelfUpdater
                 await parent.WaitForExitAsync(cancellation.Token);
             }
             catch (ArgumentException) { }
-            backup = installation
+            staging = installation
                 + Messages.StagingPrefix()
                 + Guid.NewGuid().ToString(Messages.GuidFormat());
             // The new release is staged in a sibling folder, so a failed extraction leaves the
             // installation untouched.
-            await ReleaseInstaller.Extract(request.Archive, backup, descriptor, cancellation.Token);
+            await ReleaseInstaller.Extract(request.Archive, staging, descriptor, cancellation.Token);
             // Only top-level files with the three listed extensions are carried into the staged
             // release; subfolders are not copied.
             foreach (string file in Directory.EnumerateFiles(installation, Messages.FileSearchPattern(), SearchOption.TopDirectoryOnly))
@@ -91,24 +91,24 @@ internal class SelfUpdater
                     || extension == Messages.TertiaryExtension()
                 )
                 {
-                    File.Copy(file, Path.Combine(backup, Path.GetFileName(file)), true);
+                    File.Copy(file, Path.Combine(staging, Path.GetFileName(file)), true);
                 }
             }
-            string failed =
+            string backup =
                 installation + Messages.BackupFolderMarker() + Guid.NewGuid().ToString(Messages.GuidFormat());
             // The old installation is renamed aside, not deleted, so it remains available for
             // rollback.
-            await LauncherUpdateProcess.MoveDirectory(installation, failed, cancellation.Token);
+            await LauncherUpdateProcess.MoveDirectory(installation, backup, cancellation.Token);
             try
             {
-                await LauncherUpdateProcess.MoveDirectory(backup, installation, cancellation.Token);
+                await LauncherUpdateProcess.MoveDirectory(staging, installation, cancellation.Token);
             }
             catch (Exception)
             {
                 // Restoring uses CancellationToken.None so an expired timeout cannot leave the
                 // installation path empty.
                 await LauncherUpdateProcess.MoveDirectory(
-                    failed,
+                    backup,
                     installation,
                     CancellationToken.None
                 );
@@ -174,7 +174,7 @@ internal class SelfUpdater
                     CancellationToken.None
                 );
                 await LauncherUpdateProcess.MoveDirectory(
-                    failed,
+                    backup,
                     installation,
                     CancellationToken.None
                 );
