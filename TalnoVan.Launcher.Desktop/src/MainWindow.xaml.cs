@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     var choices = result.Releases.Select(signed => new ReleaseChoice(signed, ReleaseTrust.Verify(signed))).ToArray();
     // The whole list is rejected, not filtered, if any entry is not a game or is beta while the
     // account lacks beta access.
-    if (choices.Any(choice => choice.Release.Kind != "game" ||
+    if (choices.Any(choice => choice.Release.Kind != Releases.Game ||
       (choice.Release.Channel == "beta" && !result.BetaEnabled))) throw new InvalidDataException("Server supplied a release outside your account channel permissions.");
     Versions.ItemsSource = choices;
     // Keeps the user on the same channel across refreshes; falls back to the first release when
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
       LoginButton.IsEnabled = false;
       Progress.Visibility = Visibility.Visible;
       Status.Text = "DOWNLOADING SIGNED LAUNCHER UPDATE...";
-      var archive = await ReleaseDownloader.Download(_api.Server + "/api/updater/download/" + release.Path, _api.Server, release, new Progress<double>(p => Progress.Value = p), _lifetime.Token);
+      var archive = await ReleaseDownloader.Download(_api.Server + LauncherProtocol.ReleaseArchivePath + release.Path, _api.Server, release, new Progress<double>(p => Progress.Value = p), _lifetime.Token);
       var helper = Path.Combine(LauncherStorage.DataDirectory, "update-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(helper);
       await Task.Run(() =>
